@@ -6,6 +6,7 @@ using System.Data.OleDb;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using QRCoder;
 
 static class clsExtension {
 
@@ -26,7 +27,7 @@ static class clsExtension {
 /// Este módulo es usado por el punto de venta para crear las ventas, así como para 
 /// realizar las validaciones necesarias para ello.
 /// </summary>
-public class Venta
+public class Venta : IService
 {
 	private clsBaseDatos bd;		// Base de datos seleccionada
 	private bool bMostrarMensajes;	// Opción para mostrar o no mensajes del dll
@@ -111,6 +112,25 @@ public class Venta
 		EsPaquetePromocion = 23,
 		[System.Runtime.Serialization.EnumMember]
 		EstaEnPaquetePromo = 24
+	}
+
+
+	/// <summary>
+	/// Genera la imagen PNG de un código QR con el texto recibido
+	/// </summary>
+	/// <param name="strQRCodeInfo">Texto que contendrá el código QR</param>
+	/// <returns>Bytes de la imagen PNG</returns>
+	public byte[] GenerarCodigoQR(string strQRCodeInfo) {
+		QRCodeGenerator qrGenerador = new QRCodeGenerator();
+		QRCodeData qrDatos = qrGenerador.CreateQrCode(strQRCodeInfo, QRCodeGenerator.ECCLevel.Q);
+		return new PngByteQRCode(qrDatos).GetGraphic(20);
+	}
+
+	/// <summary>
+	/// Responde 1 para que el punto de venta sepa que el servicio está disponible
+	/// </summary>
+	public int ValidaConexion() {
+		return 1;
 	}
 
 
@@ -313,7 +333,7 @@ public class Venta
 
 
 
-    public String PagoNotaVenta (string xml, string tipoBD, string conexionBD, string sFolioNV){
+    public String GeneraPagoNotaDeVenta (string xml, string tipoBD, string conexionBD, string sFolioNV){
 
 		string sResultado = "";
 		bd = new clsBaseDatos(tipoBD, conexionBD);
@@ -725,6 +745,7 @@ public class Venta
 	private bool ValidacionDeArticulo(string CodigoDeArticulo, PSValidacionDeArticulo OpcionDeValidacion) {
 		string sConsulta = "";
 		bool bValido = false;
+		sCodigoPpalArticulo = CodigoPrincipalArticulo(CodigoDeArticulo);
 		switch (OpcionDeValidacion) {
 			case PSValidacionDeArticulo.Existe:
 				sConsulta = "SELECT COUNT(*) AS CAMPO_VAL FROM tblCatArticulos WHERE COD1_ART='" + sCodigoPpalArticulo + "';";
@@ -884,7 +905,7 @@ public class Venta
 		if (sConceptoMov != "NVEN") {
 			GeneraFolio(true, sCodConceptoMov, ref mensajeRegreso, 1, false);
 		}
-		GeneraFolio(true, sConceptoGralMov, ref mensajeRegreso, 1, false);
+		RegresaFolioGrl(true, sConceptoGralMov, ref mensajeRegreso);
 		return bCreado;
 	}
 
@@ -1165,7 +1186,7 @@ public class Venta
 					iCodMonedaArt = Convert.ToInt32(rstArticulo.Rows[0]["COD_MON"].ToString());
 					cTipoDeCambio = Convert.ToDecimal(rstArticulo.Rows[0]["TIP_CAM"].ToString());
 					bEsProducto = rstArticulo.Rows[0]["ES_SERVICIO"].ToString() == "0";
-					bControlaLotes = rstArticulo.Rows[0]["ART_CAD"].ToString().Length > 0 ? false : rstArticulo.Rows[0]["ART_CAD"].ToString() == "1";
+					bControlaLotes = rstArticulo.Rows[0]["ART_CAD"].ToString().Length == 0 ? false : rstArticulo.Rows[0]["ART_CAD"].ToString() == "1";
 					cCostoDelArticulo = Convert.ToDecimal(rstArticulo.Rows[0]["COS_PRO"].ToString());
 					if (bUsaCostoRep) {
 						cCostoDelArticulo = Convert.ToDecimal(rstArticulo.Rows[0]["COS_REP"].ToString());
@@ -1241,7 +1262,7 @@ public class Venta
 								iNumeroRenglon);
 							cCantidadLotes = new decimal(0);
 							if (iTotalCapasLote > 0) {
-								for (int iCapa = 0; iCapa < sArregloCapas.Length; iCapa++) {
+								for (int iCapa = 0; iCapa < sArregloCapas.GetLength(0); iCapa++) {
 									if (sArregloCapas[iCapa, 3] == iNumeroRenglon.ToString()) {
 										cCantidadCapa = Convert.ToDecimal(sArregloCapas[iCapa, 0]);
 										cCantidadLotes += cCantidadCapa;
@@ -1381,6 +1402,7 @@ public class Venta
 		rstCapasAgotadas.Columns.Add("NUM_ES", typeof(long));
 
 		rstCapas = bd.datatableBD("SELECT NUM_MOV,EXI_ART,COS_UNI,REF_MOV,EQV_UND,NUM_LOT,FEC_CAD FROM tblCostos WHERE (COD1_ART='" + sCod1Art + "' AND TIP_MOV='EALM' AND COD_ALM='" + CodigoAlmacen + "' AND EXI_ART>0) ORDER BY FEC_CAD,FEC_MOV,NUM_MOV;");
+		sArregloCapas = new string[rstCapas.Rows.Count, 4];
 		foreach (DataRow rstCapa in rstCapas.Rows) {
 			lNumMovimiento = Convert.ToInt64(rstCapa["NUM_MOV"].ToString());
 			cExistencia = Convert.ToDecimal(rstCapa["EXI_ART"].ToString());
@@ -1389,7 +1411,7 @@ public class Venta
 			cCostoUnitario = Convert.ToDecimal(rstCapa["COS_UNI"].ToString());
 			cCostoReferencia = Convert.ToDecimal(rstCapa["COS_UNI"].ToString());
 			sNumeroLote = rstCapa["NUM_LOT"].ToString();
-			sFechaCaducidad = rstCapa["FEC_CAD"] != null ? DateTime.Now.ToString("yyyyMMdd") : rstCapa["FEC_CAD"].ToString();
+			sFechaCaducidad = rstCapa["FEC_CAD"] == DBNull.Value ? DateTime.Now.ToString("yyyyMMdd") : rstCapa["FEC_CAD"].ToString();
 			if (cCantidadSalida > 0) {
 				iCapas++;
 				cCantidadPendiente = cCantidadSalida;
@@ -1401,11 +1423,10 @@ public class Venta
 					cCantidadSalida = 0;
 				}
 				cCosPEPS += cCantidadCapa * (cCostoUnitario / cEquivalencia);
-				sArregloCapas = new string[iCapas, 4];
-				sArregloCapas[iCapas, 0] = cCantidadCapa.ToString();
-				sArregloCapas[iCapas, 1] = sNumeroLote;
-				sArregloCapas[iCapas, 2] = sFechaCaducidad;
-				sArregloCapas[iCapas, 3] = iNumeroDePartida.ToString();
+				sArregloCapas[iCapas - 1, 0] = cCantidadCapa.ToString();
+				sArregloCapas[iCapas - 1, 1] = sNumeroLote;
+				sArregloCapas[iCapas - 1, 2] = sFechaCaducidad;
+				sArregloCapas[iCapas - 1, 3] = iNumeroDePartida.ToString();
 				iTotalCapasLote = iCapas;
 
 				sFechaSalida = DateTime.Now.ToString("yyyyMMdd");
