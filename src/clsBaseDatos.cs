@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Data.OleDb;
+using System.Transactions;
 using Npgsql;
 
 /// <summary>
@@ -44,7 +45,10 @@ public class clsBaseDatos
 			default:
 				throw new ArgumentException("Tipo de base de datos no soportado: " + sTipoBD);
 		}
-		cnConexion.Open();
+		// Cada sentencia se confirma sola: la conexión no entra en la transacción que deje abierta el anfitrión
+		using (new TransactionScope(TransactionScopeOption.Suppress)) {
+			cnConexion.Open();
+		}
 		return cnConexion;
 	}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Transactions;
 using Xunit;
 
 /// <summary>
@@ -68,6 +69,18 @@ public class VentasTests : IDisposable
 		// La salida consume la capa de entrada más antigua
 		Assert.Equal(28m, Numero("SELECT EXI_ART FROM tblCostos WHERE COD1_ART='P001' AND REF_MOV='01EALM000001'"));
 		Assert.Equal(2m, Numero("SELECT CAN_SAL FROM tblAdicionalCapas WHERE REF_SAL=@p0 AND COD1_ART='P001' AND REF_ENT='01EALM000001'", sFolio));
+	}
+
+	[Fact]
+	public void GeneraNotaVenta_QuedaGrabadaAunqueElAnfitrionNoCompleteSuTransaccion() {
+		string sFolio;
+		// Como el anfitrión: una transacción ambiental que nadie completa
+		using (new TransactionScope()) {
+			sFolio = Vende(XmlVenta(17.40m, "P001", 1, 17.40m));
+		}
+
+		Assert.Equal(17.40m, Numero("SELECT TOT_DOC FROM tblGralVentas WHERE REF_DOC=@p0", sFolio));
+		Assert.Equal(49m, Existencia("P001"));
 	}
 
 	[Fact]
