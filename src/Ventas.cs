@@ -309,6 +309,7 @@ public class Venta : IService
 				}
 		} catch (Exception ex) {
 		    CreaArchivo("GNT", "Error: " + ex.Message + Environment.NewLine + bd.mensaje);
+			return "";
         }
         finally
         {
@@ -493,7 +494,7 @@ public class Venta : IService
 					try {
 						cTotNve = Convert.ToDecimal(reader.GetAttribute("TOTAL"));
 					} catch {
-						cTotNve = 0;
+						throw;
 					}
 					sTerminal = reader.GetAttribute("NUM_TERMINAL").Cleaned();
 					sReferenciaTarjeta = reader.GetAttribute("MPS_TC").Cleaned();
@@ -503,6 +504,7 @@ public class Venta : IService
 			}
 		} catch (Exception ex) {
 			CreaArchivo("PNT", "Error: " + ex.Message + Environment.NewLine + bd.mensaje);
+			return sResultado;
 		} finally {
 			foreach (DataRow currentRDt in ArrayFlxDisplay.Rows) {
 				cCostoDelArticulo = Convert.ToDecimal(currentRDt["PCIO_VEN"].ToString());
@@ -1032,6 +1034,9 @@ public class Venta : IService
 						+ ",'" + sCodSucu + "',0," + iCredito + ",0," + cImpInt + ",''," + cTotCre + "," + iCodEmpresa + ",'"
 						+ sFolioLiquida + "',0,0,'" + sDependenciaCliente + "',0,0,'','');")) {
 						bVentaCreada = true;
+					} else {
+						// La base rechazó la nota: con los mismos datos la rechazaría siempre
+						return;
 					}
 					FolioNV = sFolioOriginalNV;
 				} else if (iIntentos >= 40 && !bVentaCreada) {
@@ -1069,6 +1074,8 @@ public class Venta : IService
 				if (!bTodoCreado) {
 					// Quitamos la venta creada si no inserta el Movimiento de Almacén
 					bd.ejecuta("DELETE FROM tblGralVentas WHERE REF_DOC='" + sFolioOriginalNV + "';");
+					FolioNV = "";
+					return;
 				}
 
 				string sNumeroMovimiento = bd.stringValor("SELECT NUM_MOV FROM tblGralAlmacen WHERE FOL_GRL='" + sFolioGeneralSALM + "';");
@@ -1139,6 +1146,7 @@ public class Venta : IService
 				cTotalImpuestoInterno += cCantidadDeVenta * cImpuestoInterno;
 
 				cCostoDelArticulo = new decimal(0);
+				cCosPEPS = new decimal(0);
 				cEquivalenciaDelArticulo = new decimal(1);
 				cPrecioUnitarioArticulo = new decimal(0);
 				cCostoUnidadBase = new decimal(0);
@@ -1258,7 +1266,7 @@ public class Venta : IService
 						} else {
 							iTotalCapasLote = 0;
 							SalidaPromedioLote(sAlmacenDelArticulo, sFolioOriginalNV, sCodigoDesglose,
-								cCantidadDesglose * cEquivalenciaDelArticulo, cCosPEPS, ref sArregloCapas, ref iTotalCapasLote,
+								cCantidadDesglose * cEquivalenciaDelArticulo, ref cCosPEPS, ref sArregloCapas, ref iTotalCapasLote,
 								iNumeroRenglon);
 							cCantidadLotes = new decimal(0);
 							if (iTotalCapasLote > 0) {
@@ -1383,7 +1391,7 @@ public class Venta : IService
 		return RegresaFolioGrl(false, "NVEN", ref mensaje);
 	}
 
-	private void SalidaPromedioLote(string CodigoAlmacen, string FolioDeSalida, string sCod1Art, decimal cCantidadSalida, decimal cCosPEPS, ref string[,] sArregloCapas, ref long iTotalCapasLote, int iNumeroDePartida) {
+	private void SalidaPromedioLote(string CodigoAlmacen, string FolioDeSalida, string sCod1Art, decimal cCantidadSalida, ref decimal cCosPEPS, ref string[,] sArregloCapas, ref long iTotalCapasLote, int iNumeroDePartida) {
 		long lNumMovimiento = 0;
 		int iCapas = 0;
 		decimal cExistencia = 0;
@@ -1468,7 +1476,7 @@ public class Venta : IService
 					rstCosto = bd.datatableBD("SELECT * FROM tblCostos WHERE NUM_MOV=" + rstCapa["NUM_MOV"].ToString() + " AND REF_MOV='" + rstCapa["REF_MOV"].ToString() + "' AND COD1_ART='" + rstCapa["COD1_ART"].ToString() + "'");
 					if (rstCosto.Rows.Count > 0) {
 						bd.ejecuta("INSERT INTO tblCostos (REF_MOV,FEC_MOV,COD1_ART,CAN_ART,COS_UNI,SAL_ART,EXI_ART,COD_MON,TIP_CAM,TIP_MOV,COD_ALM,COD_UND,EQV_UND,NUM_LOT,FEC_CAD,NUM_MOV,NUM_PEDIM, FEC_PEDIM) VALUES ('"
-							+ rstCosto.Rows[0]["REF_MOV"].ToString() + "','" + GenerarFecha(rstCosto.Rows[0]["FEC_MOV"].ToString()) + "','"
+							+ rstCosto.Rows[0]["REF_MOV"].ToString() + "'," + GenerarFecha(rstCosto.Rows[0]["FEC_MOV"].ToString()) + ",'"
 							+ rstCosto.Rows[0]["COD1_ART"].ToString() + "'," + rstCosto.Rows[0]["CAN_ART"].ToString() + "," + cCostoUnitario + ","
 							+ (Convert.ToDecimal(rstCosto.Rows[0]["CAN_ART"].ToString()) - (cCantidadAcumulada - cCantidadSalida)) + ","
 							+ (cCantidadAcumulada - cCantidadSalida) + "," + rstCosto.Rows[0]["COD_MON"].ToString() + ","
@@ -1476,7 +1484,7 @@ public class Venta : IService
 							+ rstCosto.Rows[0]["COD_ALM"].ToString() + "','" + rstCosto.Rows[0]["COD_UND"].ToString() + "',"
 							+ rstCosto.Rows[0]["EQV_UND"].ToString() + ",'" + rstCosto.Rows[0]["NUM_LOT"].ToString() + "',"
 							+ GenerarFecha(rstCosto.Rows[0]["FEC_CAD"].ToString()) + "," + rstCosto.Rows[0]["NUM_MOV"].ToString() + ",'"
-							+ rstCosto.Rows[0]["NUM_PEDIM"].ToString() + "','" + GenerarFecha(rstCosto.Rows[0]["FEC_PEDIM"].ToString()) + "');");
+							+ rstCosto.Rows[0]["NUM_PEDIM"].ToString() + "'," + GenerarFecha(rstCosto.Rows[0]["FEC_PEDIM"].ToString()) + ");");
 					}
 				} else {
 					cCantidadCapa = Convert.ToDecimal(rstCapa["EXI_ART"].ToString());
@@ -1492,7 +1500,7 @@ public class Venta : IService
 					rstCosto = bd.datatableBD("SELECT * FROM tblCostos WHERE NUM_MOV=" + rstCapa["NUM_MOV"].ToString() + " AND REF_MOV='" + rstCapa["REF_MOV"].ToString() + "' AND COD1_ART='" + rstCapa["COD1_ART"].ToString() + "'");
 					if (rstCosto.Rows.Count > 0) {
 						bd.ejecuta("INSERT INTO tblCostos (REF_MOV,FEC_MOV,COD1_ART,CAN_ART,COS_UNI,SAL_ART,EXI_ART,COD_MON,TIP_CAM,TIP_MOV,COD_ALM,COD_UND,EQV_UND,NUM_LOT,FEC_CAD,NUM_MOV,NUM_PEDIM,FEC_PEDIM) VALUES ('"
-							+ rstCosto.Rows[0]["REF_MOV"].ToString() + "','" + GenerarFecha(rstCosto.Rows[0]["FEC_MOV"].ToString()) + "','"
+							+ rstCosto.Rows[0]["REF_MOV"].ToString() + "'," + GenerarFecha(rstCosto.Rows[0]["FEC_MOV"].ToString()) + ",'"
 							+ rstCosto.Rows[0]["COD1_ART"].ToString() + "'," + rstCosto.Rows[0]["CAN_ART"].ToString() + "," + cCostoUnitario + ","
 							+ (Convert.ToDecimal(rstCosto.Rows[0]["CAN_ART"].ToString()) - (cCantidadAcumulada - cCantidadSalida)) + ","
 							+ (cCantidadAcumulada - cCantidadSalida) + "," + rstCosto.Rows[0]["COD_MON"].ToString() + ","
@@ -1694,7 +1702,9 @@ public class Venta : IService
 		rstApuntador.Columns.Add("SUB_PAQ", typeof(string));
 		rstApuntador.Columns.Add("CAN_SUB", typeof(decimal));
 		if (DesglosePromocion(codPaq, canPaq, codPaq, ref rstApuntador, ref rstRenPaquetes, sCodAlmBase)) {
-			foreach (DataRow rstApunta in rstApuntador.Rows) {
+			// Los subpaquetes que se encuentren se agregan al apuntador y se desglosan en esta misma vuelta
+			for (int iApunta = 0; iApunta < rstApuntador.Rows.Count; iApunta++) {
+				DataRow rstApunta = rstApuntador.Rows[iApunta];
 				codPaq = rstApunta["PRI_PAQ"].ToString();
 				DesglosePromocion(codPaq, Convert.ToDecimal(rstApunta["CAN_SUB"].ToString()), rstApunta["SUB_PAQ"].ToString(), ref rstApuntador, ref rstRenPaquetes, sCodAlmBase);
 			}
@@ -1751,7 +1761,7 @@ public class Venta : IService
 					cCostoUnitario = Convert.ToDecimal(rstUnidad.Rows[0]["COS_REP"].ToString());
 				}
 			} else {
-				sCodigoUnidadBase = rstUnidad.Rows[0]["COD_UND"].ToString();
+				sCodigoUnidadBase = rstComponente["COD_UND"].ToString();
 				if (rstComponente["EQV_UND"].ToString() != "0") {
 					cCostoUnitario = Convert.ToDecimal(rstComponente["COS_PRO"].ToString()) / Convert.ToDecimal(rstComponente["EQV_UND"].ToString());
 					if (bUsaCostoRep) {

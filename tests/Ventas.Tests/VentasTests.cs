@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.Threading.Tasks;
 using System.Transactions;
 using Xunit;
 
@@ -69,6 +71,8 @@ public class VentasTests : IDisposable
 		// La salida consume la capa de entrada más antigua
 		Assert.Equal(28m, Numero("SELECT EXI_ART FROM tblCostos WHERE COD1_ART='P001' AND REF_MOV='01EALM000001'"));
 		Assert.Equal(2m, Numero("SELECT CAN_SAL FROM tblAdicionalCapas WHERE REF_SAL=@p0 AND COD1_ART='P001' AND REF_ENT='01EALM000001'", sFolio));
+		// Costo PEPS de cada renglón, sin el de los renglones anteriores
+		Assert.Equal("19 12 0", bd.Valor("SELECT string_agg(trim_scale(COS_PEPS)::text, ' ' ORDER BY NUM_REN) FROM tblRenVentas WHERE REF_DOC=@p0", sFolio));
 	}
 
 	[Fact]
@@ -158,6 +162,59 @@ public class VentasTests : IDisposable
 	}
 
 	[Fact]
+	public void PaquetePromocion_DesglosaSubpaquetesAnidadosYComponentesSinUnidadBase() {
+		// PQP02 trae PQP03, que trae dos PQP01 (refresco y galletas) y una caja de 12 dulces sin unidad base
+		bd.Ejecuta("INSERT INTO tblCatArticulos (COD1_ART, COD_IMP, IMP2_ART, COD_MON, REST_PTOS, ART_CAD, ES_SERVICIO, EXI_ACT, ART_PAQ, COD_TIPO) " +
+			"VALUES ('P003', 1, 0, 1, 0, 0, 0, 24, 0, 1), ('PQP02', 1, 0, 1, 0, 0, 0, 0, 1, 1), ('PQP03', 1, 0, 1, 0, 0, 0, 0, 1, 1)");
+		bd.Ejecuta("INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA, IMPTO_IMP, COS_PRO, COS_REP) " +
+			"VALUES ('P003', 'CAJA', 12, 60, 69.60, 0, 36, 36), ('PQP02', 'PAQ', 1, 100, 116, 0, 0, 0), ('PQP03', 'PAQ', 1, 100, 116, 0, 0, 0)");
+		bd.Ejecuta("INSERT INTO tblEncPaquetes (COD1_PAQ, ES_DEPEND, REC_BASE, REC_MODIF) VALUES ('PQP02', 2, 0, 0), ('PQP03', 2, 0, 0)");
+		bd.Ejecuta("INSERT INTO tblRenPaquetes (COD1_PAQ, COD1_ART, CAN_ART, COD_UND) " +
+			"VALUES ('PQP02', 'PQP03', 1, 'PAQ'), ('PQP03', 'PQP01', 2, 'PAQ'), ('PQP03', 'P003', 1, 'CAJA')");
+		bd.Ejecuta("INSERT INTO tblExiPorAlmacen (COD1_ART, COD_ALM, EXI_ALM) VALUES ('P003', '01', 24)");
+
+		Vende(XmlVenta(116m, "PQP02", 1, 116m));
+
+		Assert.Equal(48m, Existencia("P001"));
+		Assert.Equal(38m, Existencia("P002"));
+		Assert.Equal(12m, Existencia("P003"));
+	}
+
+	[Fact]
+	public async Task NotaQueLaBaseNoGuarda_NoDaFolioNiMueveElAlmacen() {
+		// La base rechaza el encabezado de la nota: se responde sin folio, sin reintentar sin fin
+		bd.Ejecuta("REVOKE INSERT ON tblGralVentas FROM CURRENT_USER");
+		Task<string> tVenta = Task.Run(() => Vende(XmlVenta(17.40m, "P001", 1, 17.40m)));
+		Assert.Same(tVenta, await Task.WhenAny(tVenta, Task.Delay(TimeSpan.FromSeconds(60))));
+		Assert.Equal("", await tVenta);
+		Assert.Equal(50m, Existencia("P001"));
+		bd.Ejecuta("GRANT INSERT ON tblGralVentas TO CURRENT_USER");
+
+		// Un movimiento de almacén que ya lleva la referencia de la nota: la nota se quita y nada más se graba
+		bd.Ejecuta("INSERT INTO tblGralAlmacen (REF_MOV, FOL_GRL) VALUES ('01NVEN000001', '01SALM000099')");
+		Assert.Equal("", Vende(XmlVenta(17.40m, "P001", 1, 17.40m)));
+		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblGralVentas"));
+		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblRenVentas"));
+		Assert.Equal(50m, Existencia("P001"));
+	}
+
+	[Fact]
+	public void XmlQueNoSeLee_NoGrabaNotaNiPago() {
+		// Como el anfitrión: la carpeta de la aplicación, donde se escriben los errores
+		AppDomain.CurrentDomain.SetData(".appPath", Path.GetTempPath());
+
+		Assert.Equal("", Vende(XmlVenta(40.60m, "P001", 1, 17.40m, "NOEXISTE", 1, 23.20m)));
+		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblGralVentas"));
+		Assert.Equal(50m, Existencia("P001"));
+
+		string sFolio = Vende(XmlVenta(17.40m, "P001", 1, 17.40m));
+		new Venta().GeneraPagoNotaDeVenta(XmlPago(17.40m, "1", "").Replace("COD1_ART=\"P001\"", "COD1_ART=\"NOEXISTE\""),
+			BaseDePrueba.TipoBD, bd.Conexion, sFolio);
+		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblAuxCaja"));
+		Assert.Equal("7", bd.Valor("SELECT STS_DOC FROM tblGralVentas WHERE REF_DOC=@p0", sFolio));
+	}
+
+	[Fact]
 	public void PrecioSinImpuestos_ConIepsSeparaLosImpuestosSegunGraveElIva() {
 		bd.Ejecuta("INSERT INTO tblImpuestos (COD_IMP, POR_IMP, GRAVA_IMP) VALUES (@p0, @p1, @p2)", 2, 8, 1);
 		bd.Ejecuta("UPDATE tblCatArticulos SET IMP2_ART=@p0 WHERE COD1_ART='P002'", 2);
@@ -177,6 +234,7 @@ public class VentasTests : IDisposable
 		string sPrimera = Vende(XmlVenta(336m, "L001", 12, 28m));
 		Assert.Equal("L001LT-A=10@20270115 L001LT-B=2@20270301", SalidasDeAlmacen(sPrimera));
 		Assert.Equal(6m, Existencia("L001"));
+		Assert.Equal(232m, Numero("SELECT COS_PEPS FROM tblRenVentas WHERE REF_DOC=@p0", sPrimera));
 
 		string sSegunda = Vende(XmlVenta(280m, "L001", 10, 28m));
 		Assert.Equal("L001LT-B=6@20270301 L001S/L=4@" + DateTime.Now.ToString("yyyyMMdd"), SalidasDeAlmacen(sSegunda));
