@@ -1036,6 +1036,7 @@ public class Venta : IService
 						bVentaCreada = true;
 					} else {
 						// La base rechazó la nota: con los mismos datos la rechazaría siempre
+						FolioNV = "";
 						return;
 					}
 					FolioNV = sFolioOriginalNV;

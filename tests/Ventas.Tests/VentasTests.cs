@@ -182,20 +182,22 @@ public class VentasTests : IDisposable
 
 	[Fact]
 	public async Task NotaQueLaBaseNoGuarda_NoDaFolioNiMueveElAlmacen() {
-		// La base rechaza el encabezado de la nota: se responde sin folio, sin reintentar sin fin
+		// La base rechaza el encabezado de la nota: se responde sin folio (ni el de la venta anterior), sin reintentar sin fin
+		Venta vVenta = new Venta();
+		Assert.Equal("01NVEN000001", vVenta.GeneraNotaVenta(XmlVenta(17.40m, "P001", 1, 17.40m), BaseDePrueba.TipoBD, bd.Conexion));
 		bd.Ejecuta("REVOKE INSERT ON tblGralVentas FROM CURRENT_USER");
-		Task<string> tVenta = Task.Run(() => Vende(XmlVenta(17.40m, "P001", 1, 17.40m)));
+		Task<string> tVenta = Task.Run(() => vVenta.GeneraNotaVenta(XmlVenta(17.40m, "P001", 1, 17.40m), BaseDePrueba.TipoBD, bd.Conexion));
 		Assert.Same(tVenta, await Task.WhenAny(tVenta, Task.Delay(TimeSpan.FromSeconds(60))));
 		Assert.Equal("", await tVenta);
-		Assert.Equal(50m, Existencia("P001"));
+		Assert.Equal(49m, Existencia("P001"));
 		bd.Ejecuta("GRANT INSERT ON tblGralVentas TO CURRENT_USER");
 
 		// Un movimiento de almacén que ya lleva la referencia de la nota: la nota se quita y nada más se graba
-		bd.Ejecuta("INSERT INTO tblGralAlmacen (REF_MOV, FOL_GRL) VALUES ('01NVEN000001', '01SALM000099')");
+		bd.Ejecuta("INSERT INTO tblGralAlmacen (REF_MOV, FOL_GRL) VALUES ('01NVEN000002', '01SALM000099')");
 		Assert.Equal("", Vende(XmlVenta(17.40m, "P001", 1, 17.40m)));
-		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblGralVentas"));
-		Assert.Equal("0", bd.Valor("SELECT COUNT(*) FROM tblRenVentas"));
-		Assert.Equal(50m, Existencia("P001"));
+		Assert.Equal("1", bd.Valor("SELECT COUNT(*) FROM tblGralVentas"));
+		Assert.Equal("1", bd.Valor("SELECT COUNT(*) FROM tblRenVentas"));
+		Assert.Equal(49m, Existencia("P001"));
 	}
 
 	[Fact]
