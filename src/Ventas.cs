@@ -316,7 +316,7 @@ public class Venta : IService
 			// Vamos a restar del total lo que resulte de todos los articulos que generan impuestos:
 			foreach (DataRow currentRDt in ArrayFlxDisplay.Rows) {
 				cCostoDelArticulo = Convert.ToDecimal(currentRDt["PCIO_VEN"].ToString());
-				cSubTotal += (PrecioConImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
+				cSubTotal += (PrecioSinImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
 					Convert.ToDecimal(currentRDt["CANT"].ToString()));
 			}
 			cIva = cTotNve - cSubTotal;
@@ -508,7 +508,7 @@ public class Venta : IService
 		} finally {
 			foreach (DataRow currentRDt in ArrayFlxDisplay.Rows) {
 				cCostoDelArticulo = Convert.ToDecimal(currentRDt["PCIO_VEN"].ToString());
-				cSubTotal += PrecioConImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
+				cSubTotal += PrecioSinImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
 					Convert.ToDecimal(currentRDt["CANT"].ToString());
 			}
 		}
@@ -635,52 +635,49 @@ public class Venta : IService
 	/// <param name="CodigoDelArticulo">Código del articulo</param>
 	/// <param name="PrecioNuevoConImpuesto">Precio del articulo</param>
 	/// <returns>Precio sin impuesto</returns>
-	private decimal PrecioConImpuesto(string CodigoDelArticulo, ref decimal PrecioNuevoConImpuesto) {
+	private decimal PrecioSinImpuesto(string CodigoDelArticulo, ref decimal PrecioNuevoConImpuesto) {
 			// Regresa el precio del artículo ingresado, pero descontando los impuestos
 
-			bool EsExento = false;
+			bool GravaImpuesto = false;
 			decimal IVA = 0;
 			decimal IEPS = 0;
-			decimal TC = 1;
-			decimal out_PrecioNuevoConImpuesto;
+			decimal CodigoMoneda = 1;
+			decimal PrecioNeto;
 			decimal CostoImpuesto;
 
             DataTable rstArticulo = bd.datatableBD("SELECT COD1_ART,DES1_ART,DES2_ART,COD_IMP,IMP2_ART,COD_MON,FEC_UCO,FEC_UCP,FEC_ING,PTO_MAR,REST_PTOS,ART_CAD FROM tblCatArticulos WHERE COD1_ART='" + CodigoDelArticulo + "';");
-			foreach (DataRow rst_loopVariable in rstArticulo.Rows) {
-				DataRow rst = rst_loopVariable;
-
-				DataTable rstImpuestos = new DataTable();
-				rstImpuestos = bd.datatableBD("SELECT GRAVA_IMP, POR_IMP FROM tblImpuestos WHERE COD_IMP=" + rst["COD_IMP"].ToString() + ";");
+			foreach (DataRow rst in rstArticulo.Rows) {
+				DataTable rstImpuestos = bd.datatableBD("SELECT GRAVA_IMP, POR_IMP FROM tblImpuestos WHERE COD_IMP=" + rst["COD_IMP"].ToString() + ";");
 
 				if (rstImpuestos.Rows.Count > 0) {
-				    EsExento = Convert.ToBoolean(rstImpuestos.Rows[0]["GRAVA_IMP"].ToString() == "0" ? 0 : 1);
+				    GravaImpuesto = rstImpuestos.Rows[0]["GRAVA_IMP"].ToString() != "0";
 					IVA = Convert.ToDecimal(rstImpuestos.Rows[0]["POR_IMP"].ToString());
 				} else {
-					EsExento = false;
+					GravaImpuesto = false;
 					IVA = 0;
 				}
 
 				rstImpuestos = bd.datatableBD("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP=" + rst["IMP2_ART"].ToString() + ";");
 
-                IEPS = rstImpuestos.Rows.Count > 0 ? Convert.ToDecimal(rstImpuestos.Rows[0]["POR_IMP"].ToString()) :  new decimal(0);
+                IEPS = rstImpuestos.Rows.Count > 0 ? Convert.ToDecimal(rstImpuestos.Rows[0]["POR_IMP"].ToString()) :  0;
 
-                TC = rst["COD_MON"].ToString().Length > 0 ? Convert.ToInt32(rst["COD_MON"].ToString()) : new decimal(1);
+                CodigoMoneda = rst["COD_MON"].ToString().Length > 0 ? Convert.ToInt32(rst["COD_MON"].ToString()) : 1;
                
-                rstImpuestos = bd.datatableBD("SELECT TIP_CAM FROM tblMonedas WHERE COD_MON=" + TC + ";");
+                rstImpuestos = bd.datatableBD("SELECT TIP_CAM FROM tblMonedas WHERE COD_MON=" + CodigoMoneda + ";");
 			}
 
             CostoImpuesto = Convert.ToDecimal(bd.stringValor("SELECT IMPTO_IMP FROM tblUndCosPreArt WHERE COD1_ART='" + CodigoDelArticulo + "' AND EQV_UND=1"));
 
-            out_PrecioNuevoConImpuesto = PrecioNuevoConImpuesto - CostoImpuesto;
+            PrecioNeto = PrecioNuevoConImpuesto - CostoImpuesto;
 
-			if ((EsExento == false || IEPS == new decimal(0))) {
-			    out_PrecioNuevoConImpuesto /= 1m + (IVA + IEPS) / 100;
+			if (!GravaImpuesto || IEPS == 0) {
+			    PrecioNeto /= 1m + (IVA + IEPS) / 100;
 			} else {
-				out_PrecioNuevoConImpuesto /= 1m + IEPS / 100;
-				out_PrecioNuevoConImpuesto /= 1m + IVA / 100;
+				PrecioNeto /= 1m + IEPS / 100;
+				PrecioNeto /= 1m + IVA / 100;
 			}
 
-			return out_PrecioNuevoConImpuesto;
+			return PrecioNeto;
 		}
 
 	/// <summary>
