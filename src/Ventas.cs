@@ -980,10 +980,8 @@ public class Venta : IService
 			DataTable rstCapasDeCostos = new DataTable();
 
 			sFechaVenta = GenerarFecha(dFecha);
-			DateTime dt = DateTime.Now;
-			sFechaDelSistema = GenerarFecha(dt.ToString("yyyyMMdd"));
-			dt = DateTime.Now;
-			sHoraDelSistema = GenerarFecha(dt.ToString("hh:mm:ss"));
+			sFechaDelSistema = GenerarFecha(DateTime.Now.ToString("yyyyMMdd"));
+			sHoraDelSistema = GenerarFecha(DateTime.Now.ToString("hh:mm:ss"));
 
 			if (sFolioVR.Length > 0) {
 				sFolioOriginalNV = sFolioVR;
@@ -1012,8 +1010,7 @@ public class Venta : IService
 				bUsaCostoRep = false;
 			}
 
-			dt = DateTime.Now;
-			DateTime dFechaVencimiento = dt.AddDays(iPlazoCredito);
+			DateTime dFechaVencimiento = DateTime.Now.AddDays(iPlazoCredito);
 			string sDependenciaCliente = DependenciaCliente(sCodigoDelCliente);
 
 			// Registra la nota de venta, buscando un folio libre si el folio ya existe
@@ -1246,8 +1243,7 @@ public class Venta : IService
 									sCodigoDesglose, cCantidadDesglose * cEquivalenciaDelArticulo, sCodigoUnidadBase,
 									cCostoUnidadBase * cTipoDeCambio, sUsuReg, sFolioGeneralSALM, new decimal(1), "",
 									cTipoDeCambio, sNumeroDeLote, GenerarFecha(dFechaCaducidad));
-								dt = DateTime.Now;
-								AplicarSalidasLotesDevueltos(rstCapasDeCostos, sFolioOriginalNV, dt.ToString("yyyyMMdd"),
+								AplicarSalidasLotesDevueltos(rstCapasDeCostos, sFolioOriginalNV, DateTime.Now.ToString("yyyyMMdd"),
 									sAlmacenDelArticulo, sCodigoDesglose, sNumeroDeLote, sCadenaDeConexionPS,
 									cCantidadDesglose * cEquivalenciaDelArticulo, sPedimento);
 							} else {
@@ -1283,17 +1279,15 @@ public class Venta : IService
 							}
 							if (cCantidadLotes < cCantidadDesglose * cEquivalenciaDelArticulo) {
 								// Lo que no alcanzó a surtirse de los lotes sale sin lote
-								dt = DateTime.Now;
 								GrabarCapaDeCostos(sFolioOriginalNV, sFechaVenta, "SALM", sCodigoDesglose,
 									cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes, sCodigoUnidadBase,
 									new decimal(1), cCostoUnidadBase, iCodMonedaArt, cTipoDeCambio, sAlmacenDelArticulo,
 									new decimal(0), cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes, "S/L",
-									GenerarFecha(dt.ToString("yyyyMMdd")), "", "");
-								dt = DateTime.Now;
+									GenerarFecha(DateTime.Now.ToString("yyyyMMdd")), "", "");
 								GrabarRenglonAlmacen(i64NumeroMovimiento, sFolioOriginalNV, sAlmacenDelArticulo, "",
 									sCodigoDesglose, cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes,
 									sCodigoUnidadBase, cCostoUnidadBase * cTipoDeCambio, sUsuReg, sFolioGeneralSALM,
-									new decimal(1), "", cTipoDeCambio, "S/L", GenerarFecha(dt.ToString("yyyyMMdd")));
+									new decimal(1), "", cTipoDeCambio, "S/L", GenerarFecha(DateTime.Now.ToString("yyyyMMdd")));
 							}
 							sNumeroDeLote = "";
 							dFechaCaducidad = "18000101";
