@@ -991,7 +991,7 @@ public class Venta : IService
 			if (rstTemporal.Rows.Count > 0) {
 				iPlazoCredito = Convert.ToInt32(rstTemporal.Rows[0]["PLA_CRE"].ToString());
 			}
-			if (cTotCre == new decimal(0)) {
+			if (cTotCre == 0) {
 				iPlazoCredito = 0;
 			} else {
 				iCredito = 1;
@@ -1063,7 +1063,7 @@ public class Venta : IService
 				sFolioGeneralSALM = RegresaFolioGrl(false, "SALM", ref mensaje);
 
 				bool bTodoCreado = GrabarGeneralAlmacen(false, sFolioOriginalNV, sFechaVenta, sHoraDelSistema, "", "",
-					"SALM", "SALM", 1, new decimal(1), ArrayFlxDisplay.Rows.Count + 1, new decimal(0), new decimal(0),
+					"SALM", "SALM", 1, 1m, ArrayFlxDisplay.Rows.Count + 1, 0m, 0m,
 					EstatusMovimientoAlmacen.APLICADO, sFolioGeneralSALM, "NVEN", sFechaDelSistema, "", "", sUsuReg, "",
 					ref sFolioReferenciaMov, ref sFolioPrincipal, ref mensajeAlmacen);
 				if (!bTodoCreado) {
@@ -1081,12 +1081,12 @@ public class Venta : IService
 
 			string sCodigoDesglose = "";
 			string sUnidadDesglose = "";
-			decimal cCantidadDesglose = new decimal(0);
-			decimal cCantidadUnitariaDesglose = new decimal(0);
+			decimal cCantidadDesglose = 0;
+			decimal cCantidadUnitariaDesglose = 0;
 			string[,] sArregloCapas = new string[1, 1];
 			bool bControlaLotes = false;
 			long iTotalCapasLote = 0;
-			decimal cCantidadCapa = new decimal(0);
+			decimal cCantidadCapa = 0;
 			DataTable rstPaquete;
 
 			foreach (DataRow rstRenglon in ArrayFlxDisplay.Rows) {
@@ -1132,7 +1132,7 @@ public class Venta : IService
 				if (bDesCli) {
 					cDescuentoCliente = Convert.ToDecimal(rstRenglon[7].ToString());
 				} else {
-					cDescuentoCliente = new decimal(0);
+					cDescuentoCliente = 0;
 				}
 				cDescuentoAdicional = Convert.ToDecimal(rstRenglon[11].ToString());
 				cImpuestoInterno = Convert.ToDecimal(rstRenglon[12].ToString());
@@ -1140,17 +1140,17 @@ public class Venta : IService
 				iGravaImpuesto = Convert.ToByte(rstRenglon[13].ToString());
 				cTotalImpuestoInterno += cCantidadDeVenta * cImpuestoInterno;
 
-				cCostoDelArticulo = new decimal(0);
-				cCosPEPS = new decimal(0);
-				cEquivalenciaDelArticulo = new decimal(1);
-				cPrecioUnitarioArticulo = new decimal(0);
-				cCostoUnidadBase = new decimal(0);
+				cCostoDelArticulo = 0;
+				cCosPEPS = 0;
+				cEquivalenciaDelArticulo = 1;
+				cPrecioUnitarioArticulo = 0;
+				cCostoUnidadBase = 0;
 				bEsProducto = true;
 				bEsPaquetePromocion = false;
 
 				if (ValidarArticulo(sCodigoProducto, PSValidacionDeArticulo.EsPaquetePromocion, false, false)) {
 					sCodigoDesglose = sCodigoProducto;
-					cCantidadUnitariaDesglose = new decimal(1);
+					cCantidadUnitariaDesglose = 1;
 					cCantidadDesglose = cCantidadDeVenta;
 					sUnidadDesglose = sCodigoDeUnidad;
 					bEsPaquetePromocion = true;
@@ -1166,12 +1166,12 @@ public class Venta : IService
 					}
 				} else if (ValidarArticulo(sCodigoProducto, PSValidacionDeArticulo.EsSegmento, false, false)) {
 					sCodigoDesglose = SegmentableDelArticulo(sCodigoProducto, false);
-					cCantidadUnitariaDesglose = new decimal(1);
+					cCantidadUnitariaDesglose = 1;
 					cCantidadDesglose = cCantidadDeVenta;
 					sUnidadDesglose = sCodigoDeUnidad;
 				} else {
 					sCodigoDesglose = sCodigoProducto;
-					cCantidadUnitariaDesglose = new decimal(1);
+					cCantidadUnitariaDesglose = 1;
 					cCantidadDesglose = cCantidadDeVenta;
 					sUnidadDesglose = sCodigoDeUnidad;
 				}
@@ -1213,8 +1213,8 @@ public class Venta : IService
 					cPrecioUnitarioArticulo = Convert.ToDecimal(rstArticulo.Rows[0]["PRE_UND"].ToString());
 				}
 
-				if (cTipoDeCambio == new decimal(0)) {
-					cTipoDeCambio = new decimal(1);
+				if (cTipoDeCambio == 0) {
+					cTipoDeCambio = 1;
 				}
 
 				if (bControlaLotes) {
@@ -1233,7 +1233,7 @@ public class Venta : IService
 				if (bEsPaquetePromocion) {
 					MovPaquetesPromocion(sFolioOriginalNV, sFolioGeneralSALM, sUsuReg, sAlmacenDelArticulo, iManejaBD,
 						sCodigoDesglose, cCantidadDesglose, ref cCostoDelArticulo, ref cCosVenPaquete, ref sFechaVenta);
-					cCosPEPS = new decimal(0);
+					cCosPEPS = 0;
 				} else {
 					if (bEsProducto) {
 						ActualizarExistencia(-(cCantidadDesglose * cEquivalenciaDelArticulo), sCodigoDesglose, sAlmacenDelArticulo);
@@ -1241,7 +1241,7 @@ public class Venta : IService
 							if (bPedimentoCosto) {
 								GrabarRenglonAlmacen(i64NumeroMovimiento, sFolioOriginalNV, sAlmacenDelArticulo, "",
 									sCodigoDesglose, cCantidadDesglose * cEquivalenciaDelArticulo, sCodigoUnidadBase,
-									cCostoUnidadBase * cTipoDeCambio, sUsuReg, sFolioGeneralSALM, new decimal(1), "",
+									cCostoUnidadBase * cTipoDeCambio, sUsuReg, sFolioGeneralSALM, 1m, "",
 									cTipoDeCambio, sNumeroDeLote, GenerarFecha(dFechaCaducidad));
 								AplicarSalidasLotesDevueltos(rstCapasDeCostos, sFolioOriginalNV, DateTime.Now.ToString("yyyyMMdd"),
 									sAlmacenDelArticulo, sCodigoDesglose, sNumeroDeLote, sCadenaDeConexionPS,
@@ -1253,7 +1253,7 @@ public class Venta : IService
 									GenerarFecha("18000101"));
 								GrabarCapaDeCostos(sFolioOriginalNV, sFechaVenta, "SALM", sCodigoDesglose,
 									cCantidadDesglose * cEquivalenciaDelArticulo, sUnidadDesglose, cEquivalenciaDelArticulo,
-									cCostoDelArticulo, iCodMonedaArt, cTipoDeCambio, sAlmacenDelArticulo, new decimal(0),
+									cCostoDelArticulo, iCodMonedaArt, cTipoDeCambio, sAlmacenDelArticulo, 0m,
 									cCantidadDesglose * cEquivalenciaDelArticulo, "", GenerarFecha("1800/01/01"), "", "");
 								SalidaPromedioNET(sAlmacenDelArticulo, sFolioOriginalNV, ref cCosPEPS, sCodigoDesglose);
 							}
@@ -1262,7 +1262,7 @@ public class Venta : IService
 							SalidaPromedioLote(sAlmacenDelArticulo, sFolioOriginalNV, sCodigoDesglose,
 								cCantidadDesglose * cEquivalenciaDelArticulo, ref cCosPEPS, ref sArregloCapas, ref iTotalCapasLote,
 								iNumeroRenglon);
-							cCantidadLotes = new decimal(0);
+							cCantidadLotes = 0;
 							if (iTotalCapasLote > 0) {
 								for (int iCapa = 0; iCapa < sArregloCapas.GetLength(0); iCapa++) {
 									if (sArregloCapas[iCapa, 3] == iNumeroRenglon.ToString()) {
@@ -1272,7 +1272,7 @@ public class Venta : IService
 										dFechaCaducidad = sArregloCapas[iCapa, 2];
 										GrabarRenglonAlmacen(i64NumeroMovimiento, sFolioOriginalNV, sAlmacenDelArticulo, "",
 											sCodigoDesglose, cCantidadCapa, sCodigoUnidadBase, cCostoUnidadBase * cTipoDeCambio,
-											sUsuReg, sFolioGeneralSALM, new decimal(1), "", cTipoDeCambio, sNumeroDeLote,
+											sUsuReg, sFolioGeneralSALM, 1m, "", cTipoDeCambio, sNumeroDeLote,
 											GenerarFecha(dFechaCaducidad));
 									}
 								}
@@ -1281,23 +1281,23 @@ public class Venta : IService
 								// Lo que no alcanzó a surtirse de los lotes sale sin lote
 								GrabarCapaDeCostos(sFolioOriginalNV, sFechaVenta, "SALM", sCodigoDesglose,
 									cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes, sCodigoUnidadBase,
-									new decimal(1), cCostoUnidadBase, iCodMonedaArt, cTipoDeCambio, sAlmacenDelArticulo,
-									new decimal(0), cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes, "S/L",
+									1m, cCostoUnidadBase, iCodMonedaArt, cTipoDeCambio, sAlmacenDelArticulo,
+									0m, cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes, "S/L",
 									GenerarFecha(DateTime.Now.ToString("yyyyMMdd")), "", "");
 								GrabarRenglonAlmacen(i64NumeroMovimiento, sFolioOriginalNV, sAlmacenDelArticulo, "",
 									sCodigoDesglose, cCantidadDesglose * cEquivalenciaDelArticulo - cCantidadLotes,
 									sCodigoUnidadBase, cCostoUnidadBase * cTipoDeCambio, sUsuReg, sFolioGeneralSALM,
-									new decimal(1), "", cTipoDeCambio, "S/L", GenerarFecha(DateTime.Now.ToString("yyyyMMdd")));
+									1m, "", cTipoDeCambio, "S/L", GenerarFecha(DateTime.Now.ToString("yyyyMMdd")));
 							}
 							sNumeroDeLote = "";
 							dFechaCaducidad = "18000101";
 						}
 					} else {
-						cCosPEPS = new decimal(0);
+						cCosPEPS = 0;
 					}
 
 					cIvaArticuloRenglon = Math.Round(cCantidadDeVenta * (cPrecioDelArticulo - cImpuestoInterno) * (cIvaArticulo / 100), 4);
-					if (iGravaImpuesto == 0 || cIepsArticulo == new decimal(0)) {
+					if (iGravaImpuesto == 0 || cIepsArticulo == 0) {
 						cIepsArticuloRenglon = Math.Round(cCantidadDeVenta * (cPrecioDelArticulo - cImpuestoInterno) * (cIepsArticulo / 100), 4);
 					} else {
 						cIepsArticuloRenglon = Math.Round((cCantidadDeVenta * (cPrecioDelArticulo - cImpuestoInterno) + cIvaArticuloRenglon) * (cIepsArticulo / 100), 4);
@@ -1307,24 +1307,24 @@ public class Venta : IService
 					if (rstTemporal.Rows.Count > 0) {
 						cFactorComision = Convert.ToDecimal(rstTemporal.Rows[0]["COM_VEN"].ToString());
 					} else {
-						cFactorComision = new decimal(0);
+						cFactorComision = 0;
 					}
 				}
 
-				if (cDescuentoCliente > new decimal(0) || cDescuentoAdicional > new decimal(0)) {
+				if (cDescuentoCliente > 0 || cDescuentoAdicional > 0) {
 					cImporteSinDescuento = cPrecioUnitarioArticulo * cCantidadDeVenta;
 					cDescuentoGeneral = cPrecioUnitarioArticulo * cCantidadDeVenta;
-					if (cDescuentoGeneral != new decimal(0)) {
+					if (cDescuentoGeneral != 0) {
 						cDescuentoGeneral = 100 - cPrecioDelArticulo * cCantidadDeVenta * 100 / cDescuentoGeneral;
 					} else {
-						cDescuentoGeneral = new decimal(0);
+						cDescuentoGeneral = 0;
 					}
-					if (cDescuentoCliente == new decimal(0) || cDescuentoAdicional == new decimal(0)) {
+					if (cDescuentoCliente == 0 || cDescuentoAdicional == 0) {
 						cDescuentoGeneral = cDescuentoCliente + cDescuentoAdicional;
 					}
 				} else {
 					cImporteSinDescuento = cPrecioDelArticulo * cCantidadDeVenta;
-					cDescuentoGeneral = new decimal(0);
+					cDescuentoGeneral = 0;
 				}
 
 				bd.ejecuta("INSERT INTO tblRenVentas (REF_DOC,FOL_GRL,COD1_ART,COD_VEN,CAN_ART,COD_UND,CAN_DEV,PCIO_UNI,IMP1_ART,IMP2_ART,PCIO_VEN,COD_ALM,COS_VEN,POR_DES,DECTO_ADI,EQV_UND,COD_MON,IMP1_REG,IMP2_REG,TIP_CAM,COD1_IMP,COD2_IMP,COS_PEPS,IMPTO_IMP,POR_COM,IMP_SINDESC,DCTO_GRAL,NUM_LOT,FEC_CAD,CLAVE_OFR,NUM_REN) VALUES ('"
@@ -1361,7 +1361,7 @@ public class Venta : IService
 
 			// Totalizamos los descuentos de la venta
 			decimal cDescuentoUnitario, cDescuentoRenglon, cDescuentoAdicionalUnitario, cDescuentoAdicionalRenglon;
-			decimal cDescuentoTotal = new decimal(0);
+			decimal cDescuentoTotal = 0;
 			rstTemporal = bd.datatableBD("SELECT CAN_ART,PCIO_UNI,TIP_CAM,POR_DES,DECTO_ADI FROM tblRenVentas WHERE tblRenVentas.REF_DOC='" + sFolioOriginalNV + "';");
 			foreach (DataRow rstVenta in rstTemporal.Rows) {
 				cDescuentoUnitario = Convert.ToDecimal(rstVenta["PCIO_UNI"].ToString()) * Convert.ToDecimal(rstVenta["TIP_CAM"].ToString()) * (Convert.ToDecimal(rstVenta["POR_DES"].ToString()) / 100);
