@@ -314,10 +314,10 @@ public class Venta : IService
         finally
         {
 			// Vamos a restar del total lo que resulte de todos los articulos que generan impuestos:
-			foreach (DataRow currentRDt in ArrayFlxDisplay.Rows) {
-				cCostoDelArticulo = Convert.ToDecimal(currentRDt["PCIO_VEN"].ToString());
-				cSubTotal += (PrecioSinImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
-					Convert.ToDecimal(currentRDt["CANT"].ToString()));
+			foreach (DataRow rstRenglon in ArrayFlxDisplay.Rows) {
+				cCostoDelArticulo = Convert.ToDecimal(rstRenglon["PCIO_VEN"].ToString());
+				cSubTotal += (PrecioSinImpuesto(rstRenglon["COD_ART"].ToString(), ref cCostoDelArticulo) *
+					Convert.ToDecimal(rstRenglon["CANT"].ToString()));
 			}
 			cIva = cTotNve - cSubTotal;
 		}
@@ -491,11 +491,7 @@ public class Venta : IService
 
 				// --------------------------------- LECTURA DEL GENERAL DE LA VENTA --------------------------
 				if (reader.Name == "General" && reader.NodeType == XmlNodeType.Element) {
-					try {
-						cTotNve = Convert.ToDecimal(reader.GetAttribute("TOTAL"));
-					} catch {
-						throw;
-					}
+					cTotNve = Convert.ToDecimal(reader.GetAttribute("TOTAL"));
 					sTerminal = reader.GetAttribute("NUM_TERMINAL").Cleaned();
 					sReferenciaTarjeta = reader.GetAttribute("MPS_TC").Cleaned();
 					FolioNV = sFolioNV;
@@ -506,10 +502,10 @@ public class Venta : IService
 			CreaArchivo("PNT", "Error: " + ex.Message + Environment.NewLine + bd.mensaje);
 			return sResultado;
 		} finally {
-			foreach (DataRow currentRDt in ArrayFlxDisplay.Rows) {
-				cCostoDelArticulo = Convert.ToDecimal(currentRDt["PCIO_VEN"].ToString());
-				cSubTotal += PrecioSinImpuesto(currentRDt["COD_ART"].ToString(), ref cCostoDelArticulo) *
-					Convert.ToDecimal(currentRDt["CANT"].ToString());
+			foreach (DataRow rstRenglon in ArrayFlxDisplay.Rows) {
+				cCostoDelArticulo = Convert.ToDecimal(rstRenglon["PCIO_VEN"].ToString());
+				cSubTotal += PrecioSinImpuesto(rstRenglon["COD_ART"].ToString(), ref cCostoDelArticulo) *
+					Convert.ToDecimal(rstRenglon["CANT"].ToString());
 			}
 		}
 
@@ -1059,7 +1055,7 @@ public class Venta : IService
 			// Revisa que alguno articulo necesite afectar el almacén
 			bHayAlmacenesP = bHayRen(ArrayFlxDisplay);
 
-			if (bHayAlmacenesP == true) {
+			if (bHayAlmacenesP) {
 				sFolioGeneralSALM = RegresaFolioGrl(false, "SALM", ref mensaje);
 
 				bool bTodoCreado = GrabarGeneralAlmacen(false, sFolioOriginalNV, sFechaVenta, sHoraDelSistema, "", "",
