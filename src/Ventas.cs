@@ -1229,7 +1229,6 @@ public class Venta : IService
 				if (bEsPaquetePromocion) {
 					MovPaquetesPromocion(sFolioOriginalNV, sFolioGeneralSALM, sUsuReg, sAlmacenDelArticulo, iManejaBD,
 						sCodigoDesglose, cCantidadDesglose, ref cCostoDelArticulo, ref cCosVenPaquete, ref sFechaVenta);
-					cCosPEPS = 0;
 				} else {
 					if (bEsProducto) {
 						ActualizarExistencia(-(cCantidadDesglose * cEquivalenciaDelArticulo), sCodigoDesglose, sAlmacenDelArticulo);
@@ -1288,8 +1287,6 @@ public class Venta : IService
 							sNumeroDeLote = "";
 							dFechaCaducidad = "18000101";
 						}
-					} else {
-						cCosPEPS = 0;
 					}
 
 					cIvaArticuloRenglon = Math.Round(cCantidadDeVenta * (cPrecioDelArticulo - cImpuestoInterno) * (cIvaArticulo / 100), 4);
