@@ -1185,7 +1185,7 @@ public class Venta : IService
 					iCodMonedaArt = Convert.ToInt32(rstArticulo.Rows[0]["COD_MON"].ToString());
 					cTipoDeCambio = Convert.ToDecimal(rstArticulo.Rows[0]["TIP_CAM"].ToString());
 					bEsProducto = rstArticulo.Rows[0]["ES_SERVICIO"].ToString() == "0";
-					bControlaLotes = rstArticulo.Rows[0]["ART_CAD"].ToString().Length == 0 ? false : rstArticulo.Rows[0]["ART_CAD"].ToString() == "1";
+					bControlaLotes = rstArticulo.Rows[0]["ART_CAD"].ToString() == "1";
 					cCostoDelArticulo = Convert.ToDecimal(rstArticulo.Rows[0]["COS_PRO"].ToString());
 					if (bUsaCostoRep) {
 						cCostoDelArticulo = Convert.ToDecimal(rstArticulo.Rows[0]["COS_REP"].ToString());
